@@ -134,7 +134,13 @@ namespace PcCheck {
             } catch (Exception) { return null; }
         }
 
-        public static readonly string[] UpdateUrls = { "https://updates.example/pc-check/baselines.json", "https://updates-mirror.example/pc-check/baselines.json" };
+        // The environment variable PCCHECK_UPDATE_URL, when set, is the one URL tried.
+        public static string[] UpdateUrls {
+            get {
+                string setting = Environment.GetEnvironmentVariable("PCCHECK_UPDATE_URL");
+                return string.IsNullOrEmpty(setting) ? new[] { "https://updates.example/pc-check/baselines.json", "https://updates-mirror.example/pc-check/baselines.json" } : new[] { setting };
+            }
+        }
 
         public static void Validate(string json) {
             string lower = json.ToLowerInvariant();

@@ -100,6 +100,59 @@ namespace PcCheck
         }
     }
 
+    // Small uppercase tag in a hairline frame; a selectable one is an option chip
+    // whose owner sets Selected on click.
+    public sealed class Chip : Control
+    {
+        private bool _selected;
+
+        public Chip(string text)
+            : this(text, false)
+        {
+        }
+
+        public Chip(string text, bool selectable)
+        {
+            SetStyle(ControlStyles.UserPaint | ControlStyles.ResizeRedraw | ControlStyles.SupportsTransparentBackColor |
+                     ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);
+            BackColor = Color.Transparent;
+            Margin = new Padding(0);
+            Font = Theme.BodyBold(7.5f);
+            Text = (text ?? string.Empty).ToUpperInvariant();
+            Size textSize = TextRenderer.MeasureText(Text, Font, Size.Empty, TextFormatFlags.NoPadding);
+            Size = new Size(textSize.Width + Theme.S(16), textSize.Height + Theme.S(8));
+            if (selectable)
+            {
+                Cursor = Cursors.Hand;
+            }
+        }
+
+        public bool Selected
+        {
+            get { return _selected; }
+            set { _selected = value; Invalidate(); }
+        }
+
+        protected override void OnPaint(PaintEventArgs e)
+        {
+            base.OnPaint(e);
+            int border = Math.Max(1, Theme.S(1));
+            using (Pen frame = new Pen(_selected ? Theme.Accent : Theme.Line, border))
+            {
+                e.Graphics.DrawRectangle(frame, border / 2, border / 2, Width - border, Height - border);
+            }
+            TextRenderer.DrawText(e.Graphics, Text, Font, ClientRectangle, _selected ? Theme.Accent : Theme.Muted,
+                TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
+        }
+    }
+
+    public enum StepState
+    {
+        Pending,
+        Active,
+        Done
+    }
+
     // One analysis step row: status bullet + label + duration.
     public sealed class StepRow : Control
     {

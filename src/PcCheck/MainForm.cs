@@ -653,7 +653,7 @@ namespace PcCheck
                 StepRow row = new StepRow(Strings.T("step." + _stepKeys[i]), _stepSeconds[i] + " s");
                 row.Location = new Point(0, line + i * rowHeight);
                 row.Width = S(ContentWidth);
-                row.State = i < _activeStep ? StepState.Done : (i == _activeStep ? StepState.Current : StepState.Pending);
+                row.State = i < _activeStep ? StepState.Done : (i == _activeStep ? StepState.Active : StepState.Pending);
                 steps.Controls.Add(row);
                 _stepRows[i] = row;
             }
@@ -1484,7 +1484,7 @@ namespace PcCheck
             {
                 if (!_stepRows[i].IsDisposed)
                 {
-                    _stepRows[i].State = i < index ? StepState.Done : (i == index ? StepState.Current : StepState.Pending);
+                    _stepRows[i].State = i < index ? StepState.Done : (i == index ? StepState.Active : StepState.Pending);
                 }
             }
             UpdateProgress();

@@ -304,4 +304,39 @@ namespace PcCheck
             }
         }
     }
+
+    public sealed class OsInfo
+    {
+        public string Caption;
+        public string Version;
+        public string InstallDate;
+    }
+
+    public sealed class CpuInfo
+    {
+        public string Model;
+        public int Cores;
+        public int LogicalProcessors;
+        public double? MaxGHz;
+    }
+
+    public sealed class MemoryInfo
+    {
+        public double? TotalGB;
+        public string Type;
+        public string SpeedMHz;
+        public int ModuleCount;
+    }
+
+    public sealed class StorageDisk
+    {
+        public long? Number;
+        public string DeviceId;
+        public string FriendlyName;
+        public string BusType;
+        public string MediaType;
+        public string PartitionStyle;
+        public string SerialNumber;
+        public double? SizeBytes;
+    }
 }
