@@ -1,0 +1,274 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading;
+using System.Windows.Forms;
+using Microsoft.Win32;
+using Xunit;
+
+namespace PcCheck.Tests
+{
+    // One test per job, through the classes as MainForm joins them.
+    public class JobTests
+    {
+        public JobTests()
+        {
+            Machine.Use(Machine.Laptop);
+            Strings.Language = "en";
+        }
+
+        private static double Num(object value)
+        {
+            return Convert.ToDouble(value);
+        }
+
+        [Fact]
+        public void BenchmarkMeasuresScoresAndSavesTheMachine()
+        {
+            BenchmarkOptions options = new BenchmarkOptions { MaxSeconds = 1, MemoryBufferMB = 16, DiskFileMB = 16 };
+            List<string> steps = new List<string>();
+            JsonObject result = new BenchmarkRunner(null, steps.Add).Run(options);
+            string path = BenchmarkRunner.Save(result, Machine.TempFolder());
+
+            JsonObject saved = (JsonObject)JsonReader.Parse(File.ReadAllText(path));
+            Assert.Equal(BenchmarkRunner.StepKeys, steps);
+            Assert.Equal("AMD Ryzen 5 5500U with Radeon Graphics", saved.Get("CpuModel"));
+            Assert.Equal(16.0, saved.Get("RamGB"));
+            Assert.Equal("3200", saved.Get("RamSpeedMHz"));
+            Assert.Equal("SSD", saved.Get("DiskType"));
+            Assert.Equal("Samsung SSD 860 EVO 500GB", saved.Get("DiskModel"));
+            Assert.Equal(68.0, saved.Get("CpuTemperaturePeakC"));
+            Assert.Equal("Core (Tctl/Tdie)", saved.Get("CpuTemperatureSensor"));
+
+            JsonObject metrics = (JsonObject)saved.Get("Metrics");
+            double[] measured =
+            {
+                Num(((JsonObject)metrics.Get("Cpu")).Get("SingleCoreHashMBps")),
+                Num(((JsonObject)metrics.Get("Cpu")).Get("MultiCoreHashMBps")),
+                Num(((JsonObject)metrics.Get("Memory")).Get("CopyMBps")),
+                Num(((JsonObject)metrics.Get("Disk")).Get("MixedMBps"))
+            };
+            double[] reference = { 500, 3000, 12000, 700 };
+            string[] names = { "SingleCore", "MultiCore", "Memory", "Disk" };
+            JsonObject subScores = (JsonObject)((JsonObject)saved.Get("ScoreDetails")).Get("SubScores");
+            for (int i = 0; i < names.Length; i++)
+            {
+                Assert.True(measured[i] > 0, names[i]);
+                Assert.InRange(Num(subScores.Get(names[i])), Math.Round(1000 * measured[i] / reference[i]) - 1, Math.Round(1000 * measured[i] / reference[i]) + 1);
+            }
+            double overall = Num(subScores.Get("SingleCore")) * 0.40 + Num(subScores.Get("MultiCore")) * 0.25 + Num(subScores.Get("Memory")) * 0.20 + Num(subScores.Get("Disk")) * 0.15;
+            Assert.Equal(Math.Round(overall), Num(saved.Get("BenchmarkScore")));
+        }
+
+        [Fact]
+        public void InventoryCollectsHardwareAndSoftware()
+        {
+            const string uninstall = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\";
+            string[][] entries =
+            {
+                new[] { "PcCheckTest-b", "Zeta Viewer", "1.0" },
+                new[] { "PcCheckTest-a", "Alpha Tools", "2.1" },
+                new[] { "PcCheckTest-c", "Alpha Tools", "2.1" },
+                new[] { "PcCheckTest-d", "Hidden Runtime", "9" }
+            };
+            foreach (string[] entry in entries)
+            {
+                using (RegistryKey key = Registry.CurrentUser.CreateSubKey(uninstall + entry[0]))
+                {
+                    key.SetValue("DisplayName", entry[1]);
+                    key.SetValue("DisplayVersion", entry[2]);
+                    if (entry[1] == "Hidden Runtime") key.SetValue("SystemComponent", 1);
+                }
+            }
+            try
+            {
+                JsonObject result = new InventoryCollector(null, null).Run();
+                string path = InventoryCollector.Save(result, Machine.TempFolder());
+                JsonObject saved = (JsonObject)JsonReader.Parse(File.ReadAllText(path));
+
+                Assert.Equal(2020.0, saved.Get("CpuReleaseYear"));
+                JsonObject battery = (JsonObject)((List<object>)saved.Get("Batteries")).Single();
+                Assert.Equal(76.0, battery.Get("HealthPercent"));
+                Assert.Equal(540.0, battery.Get("CycleCount"));
+                List<JsonObject> disks = ((List<object>)saved.Get("Disks")).Cast<JsonObject>().ToList();
+                Assert.Equal(new object[] { "HDD", "SSD" }, disks.Select(d => d.Get("Type")));
+                Assert.Equal(new object[] { false, true }, disks.Select(d => d.Get("IsSystem")));
+                Assert.Equal(new object[] { "Generic PnP Monitor", "HP E24 G4" }, ((List<object>)saved.Get("Monitors")).Cast<JsonObject>().Select(m => m.Get("Model")));
+                Assert.Equal(true, ((JsonObject)((List<object>)saved.Get("Printers")).Single()).Get("Default"));
+                List<object> software = ((List<object>)saved.Get("InstalledSoftware")).Cast<JsonObject>().Select(s => s.Get("Name")).ToList();
+                Assert.Equal(new object[] { "Alpha Tools", "Zeta Viewer" }, software.Where(n => n.Equals("Alpha Tools") || n.Equals("Zeta Viewer") || n.Equals("Hidden Runtime")));
+            }
+            finally
+            {
+                foreach (string[] entry in entries) Registry.CurrentUser.DeleteSubKeyTree(uninstall + entry[0], false);
+            }
+        }
+
+        [Fact]
+        public void BurnInSamplesAndSavesTheRun()
+        {
+            BurnInWorker worker = new BurnInWorker(1);
+            TemperatureProbe probe = new TemperatureProbe();
+            List<BurnInSample> samples = new List<BurnInSample>();
+            worker.Start();
+            for (int i = 0; i < 2; i++)
+            {
+                Thread.Sleep(1100);
+                // As MainForm.BurnInTick takes a sample.
+                BurnInSample sample = new BurnInSample { Seconds = worker.Elapsed.TotalSeconds };
+                TemperatureSample processor = probe.Sample();
+                if (processor != null) sample.TemperatureC = processor.Celsius;
+                double? battery;
+                bool? mains;
+                BurnInWorker.ReadBattery(out battery, out mains);
+                sample.BatteryPercent = battery;
+                sample.OnMains = mains;
+                sample.HashMBps = worker.TakeIntervalMBps();
+                sample.ClockMHz = BurnInWorker.ReadClockMHz(2100);
+                samples.Add(sample);
+            }
+            worker.Stop();
+
+            JsonObject result = BurnInResult.Build(worker, samples, probe, SystemInfo.Timestamp(), "user", "single", 2100);
+            JsonObject saved = (JsonObject)JsonReader.Parse(File.ReadAllText(BurnInResult.Save(result, Machine.TempFolder())));
+            Assert.InRange(Num(saved.Get("DurationSeconds")), 2.0, 10.0);
+            Assert.True(Num(saved.Get("AverageHashMBps")) > 0);
+            Assert.Equal(68.0, ((JsonObject)saved.Get("Temperature")).Get("PeakC"));
+            Assert.Equal(2520.0, ((JsonObject)saved.Get("Clock")).Get("MaxMHz"));
+            Assert.Equal(2, ((List<object>)saved.Get("Samples")).Count);
+        }
+
+        [Fact]
+        public void ComparisonDataUpdatesFromTheServer()
+        {
+            int port;
+            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            string body = "{\"schema\":1,\"generated_at\":\"2099-01-01T00:00:00Z\",\"runs\":7,\"min_samples\":1,\"score\":{\"percentiles\":{\"p50\":1000}},"
+                + "\"cpus\":[{\"model\":\"Test CPU\",\"key\":\"test\",\"samples\":7,\"score\":{\"avg\":1000,\"min\":900,\"max\":1100}}]}";
+            HttpListener server = new HttpListener();
+            server.Prefixes.Add("http://127.0.0.1:" + port + "/");
+            server.Start();
+            new Thread(delegate()
+            {
+                try
+                {
+                    while (server.IsListening)
+                    {
+                        HttpListenerContext context = server.GetContext();
+                        byte[] bytes = Encoding.UTF8.GetBytes(body);
+                        context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+                        context.Response.Close();
+                    }
+                }
+                catch (Exception)
+                {
+                }
+            }) { IsBackground = true }.Start();
+            Environment.SetEnvironmentVariable("PCCHECK_UPDATE_URL", "http://127.0.0.1:" + port + "/pc-check/baselines.json");
+            string written = Baselines.CandidateFilePaths()[0];
+            try
+            {
+                Baselines.Reload();
+                Assert.Equal("embedded", Baselines.Current.Source);
+
+                Assert.Equal("2099-01-01T00:00:00Z", Baselines.DownloadUpdate().GeneratedAt);
+                Assert.True(File.Exists(written));
+                Assert.Equal("file", Baselines.Current.Source);
+                Assert.Equal(7, Baselines.Current.Runs);
+                Assert.Null(Baselines.DownloadUpdate());
+
+                body = body.Replace("\"runs\"", "\"computer_name\":\"PC-1\",\"runs\"");
+                Assert.Throws<FormatException>(() => Baselines.DownloadUpdate());
+                server.Stop();
+                Assert.ThrowsAny<Exception>(() => Baselines.DownloadUpdate());
+            }
+            finally
+            {
+                server.Close();
+                Environment.SetEnvironmentVariable("PCCHECK_UPDATE_URL", null);
+                File.Delete(written);
+                Baselines.Reload();
+            }
+        }
+
+        [Fact]
+        public void WindowRunsInventoryToItsResultScreenInBothLanguages()
+        {
+            foreach (string language in new[] { "en", "lt" })
+            {
+                Strings.Language = language;
+                List<string> texts = new List<string>();
+                Exception failure = null;
+                Thread ui = new Thread(delegate()
+                {
+                    try
+                    {
+                        MainForm form = new MainForm(new[] { "inventory" }, false);
+                        FieldInfo screen = typeof(MainForm).GetField("_screen", BindingFlags.NonPublic | BindingFlags.Instance);
+                        System.Windows.Forms.Timer poll = new System.Windows.Forms.Timer { Interval = 200 };
+                        Stopwatch waited = Stopwatch.StartNew();
+                        poll.Tick += delegate
+                        {
+                            if (screen.GetValue(form).ToString() == "InventoryResult" || waited.Elapsed.TotalSeconds > 60)
+                            {
+                                poll.Stop();
+                                texts.Add(screen.GetValue(form).ToString());
+                                Collect(form, texts);
+                                form.Close();
+                            }
+                        };
+                        poll.Start();
+                        Application.Run(form);
+                    }
+                    catch (Exception exception)
+                    {
+                        failure = exception;
+                    }
+                }) { IsBackground = true };
+                ui.SetApartmentState(ApartmentState.STA);
+                ui.Start();
+                Assert.True(ui.Join(90000), "the window did not close");
+                Assert.Null(failure);
+                Assert.Equal("InventoryResult", texts[0]);
+                Assert.Contains(Strings.T("inv.eyebrow"), texts);
+                Assert.Contains(Strings.T("inv.battery").ToUpperInvariant(), texts);
+                Assert.Contains("76 %", texts);
+                Assert.DoesNotContain(texts, t => Regex.IsMatch(t, @"(^|\W)(app|header|footer|home|cmp|run|log|step|bench|inv|burn)\.[a-zA-Z]"));
+            }
+        }
+
+        // Every text on screen: control texts and the strings that painted controls keep.
+        private static void Collect(Control control, List<string> texts)
+        {
+            texts.Add(control.Text);
+            foreach (FieldInfo field in control.GetType().GetFields(BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.DeclaredOnly))
+            {
+                object value = field.GetValue(control);
+                if (value is string) texts.Add((string)value);
+                if (value is string[][]) texts.AddRange(((string[][])value).SelectMany(row => row));
+            }
+            foreach (Control child in control.Controls) Collect(child, texts);
+            texts.RemoveAll(t => t == null);
+        }
+
+        [Fact]
+        public void UnattendedStartReadsTasksInOrderAndQuiet()
+        {
+            bool quiet;
+            Assert.Equal(new[] { "benchmark", "inventory" }, Program.ReadArguments(new[] { "--Benchmark", "/inventory" }, out quiet));
+            Assert.False(quiet);
+            Assert.Equal(new[] { "burnin" }, Program.ReadArguments(new[] { "-QUIET", "burnin" }, out quiet));
+            Assert.True(quiet);
+        }
+    }
+}
