@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Threading;
 
@@ -97,14 +98,18 @@ namespace PcPerf
 
         // Sequential write and read of the whole file in 1 MiB blocks, then random 4 KiB
         // writes and reads for randomSecondsEach seconds each. The file is always deleted.
+        // The reads bypass the file cache (FILE_FLAG_NO_BUFFERING), which needs a sector-aligned buffer.
         public static DiskResult DiskMixed(string path, int fileMB, int randomSecondsEach)
         {
             const int block = 1024 * 1024;
             const int page = 4096;
+            const FileOptions noBuffering = (FileOptions)0x20000000;
             DiskResult result = new DiskResult { FileMB = fileMB, RandomSecondsEach = randomSecondsEach };
             long length = (long)Math.Max(1, fileMB) * block;
-            byte[] data = new byte[block];
+            byte[] data = new byte[block + page];
             new Random(11).NextBytes(data);
+            GCHandle pinned = GCHandle.Alloc(data, GCHandleType.Pinned);
+            int start = (int)((page - pinned.AddrOfPinnedObject().ToInt64() % page) % page);
             try
             {
                 Stopwatch clock = Stopwatch.StartNew();
@@ -119,9 +124,9 @@ namespace PcPerf
                 result.SeqWriteMBps = length / Megabyte / clock.Elapsed.TotalSeconds;
 
                 clock.Restart();
-                using (FileStream file = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.None, page, FileOptions.SequentialScan))
+                using (FileStream file = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.None, page, FileOptions.SequentialScan | noBuffering))
                 {
-                    while (file.Read(data, 0, block) > 0)
+                    while (file.Read(data, start, block) > 0)
                     {
                     }
                 }
@@ -129,14 +134,14 @@ namespace PcPerf
 
                 Random random = new Random(13);
                 long pages = length / page;
-                using (FileStream file = new FileStream(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None, page, FileOptions.WriteThrough | FileOptions.RandomAccess))
+                using (FileStream file = new FileStream(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None, page, FileOptions.WriteThrough | FileOptions.RandomAccess | noBuffering))
                 {
                     long count = 0;
                     clock.Restart();
                     while (clock.Elapsed.TotalSeconds < randomSecondsEach)
                     {
                         file.Position = random.Next((int)pages) * (long)page;
-                        file.Write(data, 0, page);
+                        file.Write(data, start, page);
                         file.Flush(true);
                         count++;
                     }
@@ -147,7 +152,7 @@ namespace PcPerf
                     while (clock.Elapsed.TotalSeconds < randomSecondsEach)
                     {
                         file.Position = random.Next((int)pages) * (long)page;
-                        file.Read(data, 0, page);
+                        file.Read(data, start, page);
                         count++;
                     }
                     result.RandomReadIOPS = count / clock.Elapsed.TotalSeconds;
@@ -158,6 +163,7 @@ namespace PcPerf
             }
             finally
             {
+                pinned.Free();
                 try
                 {
                     File.Delete(path);

@@ -17,6 +17,7 @@ namespace PcCheck
         }
 
         // "benchmark inventory --quiet": tasks in the order given; "-", "--" and "/" prefixes are optional.
+        // Only the tasks MainForm knows are kept; any other word is passed over.
         public static string[] ReadArguments(string[] args, out bool quiet)
         {
             quiet = false;
@@ -28,7 +29,7 @@ namespace PcCheck
                 {
                     quiet = true;
                 }
-                else if (word.Length > 0)
+                else if (word == "benchmark" || word == "inventory" || word == "burnin")
                 {
                     tasks.Add(word);
                 }

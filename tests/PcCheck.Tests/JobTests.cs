@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
@@ -114,35 +115,23 @@ namespace PcCheck.Tests
         [Fact]
         public void BurnInSamplesAndSavesTheRun()
         {
-            BurnInWorker worker = new BurnInWorker(1);
-            TemperatureProbe probe = new TemperatureProbe();
-            List<BurnInSample> samples = new List<BurnInSample>();
-            worker.Start();
-            for (int i = 0; i < 2; i++)
+            string screen = null;
+            string path = null;
+            RunWindow(new[] { "burnin" }, false, delegate(MainForm form, double seconds)
             {
-                Thread.Sleep(1100);
-                // As MainForm.BurnInTick takes a sample.
-                BurnInSample sample = new BurnInSample { Seconds = worker.Elapsed.TotalSeconds };
-                TemperatureSample processor = probe.Sample();
-                if (processor != null) sample.TemperatureC = processor.Celsius;
-                double? battery;
-                bool? mains;
-                BurnInWorker.ReadBattery(out battery, out mains);
-                sample.BatteryPercent = battery;
-                sample.OnMains = mains;
-                sample.HashMBps = worker.TakeIntervalMBps();
-                sample.ClockMHz = BurnInWorker.ReadClockMHz(2100);
-                samples.Add(sample);
-            }
-            worker.Stop();
+                if (seconds < 5) return false;
+                typeof(MainForm).GetMethod("StopBurnIn", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, new object[] { false });
+                screen = Field(form, "_screen").ToString();
+                path = (string)Field(form, "_lastPath");
+                return true;
+            });
 
-            JsonObject result = BurnInResult.Build(worker, samples, probe, SystemInfo.Timestamp(), "user", "single", 2100);
-            JsonObject saved = (JsonObject)JsonReader.Parse(File.ReadAllText(BurnInResult.Save(result, Machine.TempFolder())));
-            Assert.InRange(Num(saved.Get("DurationSeconds")), 2.0, 10.0);
+            Assert.Equal("BurnInResult", screen);
+            JsonObject saved = (JsonObject)JsonReader.Parse(File.ReadAllText(path));
+            Assert.True(((List<object>)saved.Get("Samples")).Count >= 2);
             Assert.True(Num(saved.Get("AverageHashMBps")) > 0);
             Assert.Equal(68.0, ((JsonObject)saved.Get("Temperature")).Get("PeakC"));
             Assert.Equal(2520.0, ((JsonObject)saved.Get("Clock")).Get("MaxMHz"));
-            Assert.Equal(2, ((List<object>)saved.Get("Samples")).Count);
         }
 
         [Fact]
@@ -208,37 +197,14 @@ namespace PcCheck.Tests
             {
                 Strings.Language = language;
                 List<string> texts = new List<string>();
-                Exception failure = null;
-                Thread ui = new Thread(delegate()
+                RunWindow(new[] { "inventory" }, false, delegate(MainForm form, double seconds)
                 {
-                    try
-                    {
-                        MainForm form = new MainForm(new[] { "inventory" }, false);
-                        FieldInfo screen = typeof(MainForm).GetField("_screen", BindingFlags.NonPublic | BindingFlags.Instance);
-                        System.Windows.Forms.Timer poll = new System.Windows.Forms.Timer { Interval = 200 };
-                        Stopwatch waited = Stopwatch.StartNew();
-                        poll.Tick += delegate
-                        {
-                            if (screen.GetValue(form).ToString() == "InventoryResult" || waited.Elapsed.TotalSeconds > 60)
-                            {
-                                poll.Stop();
-                                texts.Add(screen.GetValue(form).ToString());
-                                Collect(form, texts);
-                                form.Close();
-                            }
-                        };
-                        poll.Start();
-                        Application.Run(form);
-                    }
-                    catch (Exception exception)
-                    {
-                        failure = exception;
-                    }
-                }) { IsBackground = true };
-                ui.SetApartmentState(ApartmentState.STA);
-                ui.Start();
-                Assert.True(ui.Join(90000), "the window did not close");
-                Assert.Null(failure);
+                    string screen = Field(form, "_screen").ToString();
+                    if (screen != "InventoryResult" && seconds < 60) return false;
+                    texts.Add(screen);
+                    Collect(form, texts);
+                    return true;
+                });
                 Assert.Equal("InventoryResult", texts[0]);
                 Assert.Contains(Strings.T("inv.eyebrow"), texts);
                 Assert.Contains(Strings.T("inv.battery").ToUpperInvariant(), texts);
@@ -262,13 +228,73 @@ namespace PcCheck.Tests
         }
 
         [Fact]
-        public void UnattendedStartReadsTasksInOrderAndQuiet()
+        public void UnattendedStartRunsTheKnownTasksAndCloses()
         {
             bool quiet;
-            Assert.Equal(new[] { "benchmark", "inventory" }, Program.ReadArguments(new[] { "--Benchmark", "/inventory" }, out quiet));
-            Assert.False(quiet);
-            Assert.Equal(new[] { "burnin" }, Program.ReadArguments(new[] { "-QUIET", "burnin" }, out quiet));
-            Assert.True(quiet);
+            string[] tasks = Program.ReadArguments(new[] { "/Inventory", "benchmrk", "--QUIET" }, out quiet);
+            Assert.Equal(new[] { "inventory" }, tasks);
+            string note;
+            string folder = ResultStore.ResolveOutputDirectory(out note);
+            string[] before = Directory.GetFiles(folder, "*-inventory-*.json");
+
+            RunWindow(tasks, quiet, delegate { return false; });
+            Assert.Single(Directory.GetFiles(folder, "*-inventory-*.json").Except(before));
+        }
+
+        // Mono's WinForms posts every SynchronizationContext callback through one control made on the first
+        // UI thread, so the windows run one after another on one STA thread, as the program's one window does.
+        private static readonly BlockingCollection<Action> Windows = new BlockingCollection<Action>();
+        private static readonly Thread UiThread = StartUiThread();
+
+        private static Thread StartUiThread()
+        {
+            Thread ui = new Thread(delegate()
+            {
+                foreach (Action run in Windows.GetConsumingEnumerable()) run();
+            }) { IsBackground = true };
+            ui.SetApartmentState(ApartmentState.STA);
+            ui.Start();
+            return ui;
+        }
+
+        // Runs a MainForm as Program.Main does. `done` is asked every 200 ms on the UI thread with the
+        // seconds since the start; the window is closed when it answers true.
+        private static void RunWindow(string[] tasks, bool quiet, Func<MainForm, double, bool> done)
+        {
+            Exception failure = null;
+            ManualResetEvent closed = new ManualResetEvent(false);
+            Windows.Add(delegate()
+            {
+                try
+                {
+                    MainForm form = new MainForm(tasks, quiet);
+                    System.Windows.Forms.Timer poll = new System.Windows.Forms.Timer { Interval = 200 };
+                    Stopwatch waited = Stopwatch.StartNew();
+                    poll.Tick += delegate
+                    {
+                        if (done(form, waited.Elapsed.TotalSeconds))
+                        {
+                            poll.Stop();
+                            form.Close();
+                        }
+                    };
+                    poll.Start();
+                    Application.Run(form);
+                    poll.Stop();
+                }
+                catch (Exception exception)
+                {
+                    failure = exception;
+                }
+                closed.Set();
+            });
+            Assert.True(closed.WaitOne(90000), "the window did not close");
+            Assert.Null(failure);
+        }
+
+        private static object Field(MainForm form, string name)
+        {
+            return typeof(MainForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
         }
     }
 }

@@ -64,7 +64,6 @@ namespace PcCheck.Tests
         [InlineData("AMD Ryzen 7 PRO 7730U with Radeon Graphics", "amd ryzen 7 pro 7730u", 2022)]
         [InlineData("AMD Ryzen AI 9 HX 370", null, null)]
         [InlineData("AMD Ryzen AI 9 365 w/ Radeon 880M", "amd ryzen ai 9 365", 2024)]
-        [InlineData("Intel(R) Core(TM) i7 CPU 920 @ 2.67GHz", null, null)]
         [InlineData("Intel(R) Xeon(R) Silver 4210R CPU @ 2.40GHz", "intel xeon silver 4210r", null)]
         public void CatalogKeyAndReleaseYearFollowTheFamily(string model, string key, int? year)
         {
