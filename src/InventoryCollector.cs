@@ -173,17 +173,23 @@ namespace PcCheck
                             if (uninstall == null) continue;
                             foreach (string name in uninstall.GetSubKeyNames())
                             {
-                                using (RegistryKey entry = uninstall.OpenSubKey(name))
+                                try
                                 {
-                                    string displayName = entry == null ? null : Convert.ToString(entry.GetValue("DisplayName"), CultureInfo.InvariantCulture);
-                                    if (string.IsNullOrWhiteSpace(displayName) || Convert.ToString(entry.GetValue("SystemComponent"), CultureInfo.InvariantCulture) == "1") continue;
-                                    string version = Convert.ToString(entry.GetValue("DisplayVersion"), CultureInfo.InvariantCulture);
-                                    if (!seen.Add(displayName.Trim() + "\u0001" + version)) continue;
-                                    found.Add(new JsonObject()
-                                        .Add("Name", displayName.Trim())
-                                        .Add("Version", version)
-                                        .Add("Publisher", entry.GetValue("Publisher") as string)
-                                        .Add("InstallDate", entry.GetValue("InstallDate") as string));
+                                    using (RegistryKey entry = uninstall.OpenSubKey(name))
+                                    {
+                                        string displayName = entry == null ? null : Convert.ToString(entry.GetValue("DisplayName"), CultureInfo.InvariantCulture);
+                                        if (string.IsNullOrWhiteSpace(displayName) || Convert.ToString(entry.GetValue("SystemComponent"), CultureInfo.InvariantCulture) == "1") continue;
+                                        string version = Convert.ToString(entry.GetValue("DisplayVersion"), CultureInfo.InvariantCulture);
+                                        if (!seen.Add(displayName.Trim() + "\u0001" + version)) continue;
+                                        found.Add(new JsonObject()
+                                            .Add("Name", displayName.Trim())
+                                            .Add("Version", version)
+                                            .Add("Publisher", entry.GetValue("Publisher") as string)
+                                            .Add("InstallDate", entry.GetValue("InstallDate") as string));
+                                    }
+                                }
+                                catch (Exception)
+                                {
                                 }
                             }
                         }

@@ -94,8 +94,8 @@ namespace PcCheck {
                     _currentLoaded = true;
                     Baselines fromFile = null;
                     foreach (string path in CandidateFilePaths()) {
-                        fromFile = TryLoadFile(path);
-                        if (fromFile != null) break;
+                        Baselines loaded = TryLoadFile(path);
+                        if (loaded != null && (fromFile == null || string.CompareOrdinal(loaded.GeneratedAt ?? string.Empty, fromFile.GeneratedAt ?? string.Empty) > 0)) fromFile = loaded;
                     }
                     Baselines embedded = Embedded;
                     if (fromFile != null && (embedded == null || string.CompareOrdinal(fromFile.GeneratedAt ?? string.Empty, embedded.GeneratedAt ?? string.Empty) > 0)) {

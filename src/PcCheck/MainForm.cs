@@ -64,6 +64,7 @@ namespace PcCheck
         private InfoCard[] _burnInCards;
         private bool _burnInCancelled;
         private bool _burnInSampling;
+        private bool _burnInStopPending;
         private double _burnInNominalMHz;
 
         private static int S(int px) { return Theme.S(px); }
@@ -1118,6 +1119,12 @@ namespace PcCheck
                 }
             }
             _burnInTimer.Stop();
+            if (_burnInSampling)
+            {
+                // The sample in flight is kept: ApplyBurnInSample finishes the stop.
+                _burnInStopPending = true;
+                return;
+            }
             if (!_burnInSampling)
             {
                 BurnInSample final = new BurnInSample { Seconds = _burnIn.Elapsed.TotalSeconds };
@@ -1204,6 +1211,11 @@ namespace PcCheck
                     FillBurnInChart(_burnInChart);
                     _burnInChart.Invalidate();
                 }
+            }
+            if (_burnInStopPending)
+            {
+                _burnInStopPending = false;
+                StopBurnIn(false);
             }
         }
 
@@ -1521,7 +1533,7 @@ namespace PcCheck
             try
             {
                 Directory.CreateDirectory(_outputDirectory);
-                if (!string.IsNullOrEmpty(_lastPath) && File.Exists(_lastPath) && (_screen == Screen.BenchmarkResult || _screen == Screen.InventoryResult))
+                if (!string.IsNullOrEmpty(_lastPath) && File.Exists(_lastPath) && (_screen == Screen.BenchmarkResult || _screen == Screen.InventoryResult || _screen == Screen.BurnInResult))
                 {
                     Process.Start("explorer.exe", "/select,\"" + _lastPath + "\"");
                 }

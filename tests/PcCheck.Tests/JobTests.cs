@@ -120,10 +120,11 @@ namespace PcCheck.Tests
             RunWindow(new[] { "burnin" }, false, delegate(MainForm form, double seconds)
             {
                 if (seconds < 5) return false;
-                typeof(MainForm).GetMethod("StopBurnIn", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, new object[] { false });
+                // A sample still in flight defers the stop until it has arrived.
+                if (Field(form, "_screen").ToString() == "BurnIn") typeof(MainForm).GetMethod("StopBurnIn", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, new object[] { false });
                 screen = Field(form, "_screen").ToString();
                 path = (string)Field(form, "_lastPath");
-                return true;
+                return screen != "BurnIn";
             });
 
             Assert.Equal("BurnInResult", screen);
@@ -176,6 +177,13 @@ namespace PcCheck.Tests
                 Assert.Equal(7, Baselines.Current.Runs);
                 Assert.Null(Baselines.DownloadUpdate());
 
+                // A folder beside the program that takes no write: the next update goes to the
+                // local application data folder and is the one used after the reload.
+                Directory.CreateDirectory(written + ".tmp");
+                body = body.Replace("2099-01-01", "2099-02-01").Replace("\"runs\":7", "\"runs\":8");
+                Assert.Equal(8, Baselines.DownloadUpdate().Runs);
+                Assert.Equal(8, Baselines.Current.Runs);
+
                 body = body.Replace("\"runs\"", "\"computer_name\":\"PC-1\",\"runs\"");
                 Assert.Throws<FormatException>(() => Baselines.DownloadUpdate());
                 server.Stop();
@@ -186,6 +194,8 @@ namespace PcCheck.Tests
                 server.Close();
                 Environment.SetEnvironmentVariable("PCCHECK_UPDATE_URL", null);
                 File.Delete(written);
+                if (Directory.Exists(written + ".tmp")) Directory.Delete(written + ".tmp");
+                if (File.Exists(Baselines.CandidateFilePaths()[1])) File.Delete(Baselines.CandidateFilePaths()[1]);
                 Baselines.Reload();
             }
         }

@@ -105,6 +105,10 @@ namespace PcCheck
         // DDR5 / DDR4 / DDR3 / DDR2 / ... Falls back to the older MemoryType field.
         public static string MemoryTypeName(long? smbiosMemoryType, long? memoryType)
         {
+            // SMBIOS code 0 or 2 names no type. Its codes 3-20 (DRAM to DDR2 FB-DIMM) differ from
+            // the MemoryType codes in this table: SMBIOS 3 is DRAM (2 here), 4-20 are 2 less.
+            if (smbiosMemoryType == 0 || smbiosMemoryType == 2) smbiosMemoryType = null;
+            else if (smbiosMemoryType >= 3 && smbiosMemoryType <= 20) smbiosMemoryType = smbiosMemoryType == 3 ? 2 : smbiosMemoryType + 2;
             Dictionary<long, string> names = new Dictionary<long, string>();
             names[0] = "Unknown";
             names[1] = "Other";
