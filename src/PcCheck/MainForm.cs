@@ -1119,12 +1119,6 @@ namespace PcCheck
                 }
             }
             _burnInTimer.Stop();
-            if (_burnInSampling)
-            {
-                // The sample in flight is kept: ApplyBurnInSample finishes the stop.
-                _burnInStopPending = true;
-                return;
-            }
             if (!_burnInSampling)
             {
                 BurnInSample final = new BurnInSample { Seconds = _burnIn.Elapsed.TotalSeconds };
@@ -1142,6 +1136,12 @@ namespace PcCheck
                 final.HashMBps = _burnIn.TakeIntervalMBps();
                 final.ClockMHz = BurnInWorker.ReadClockMHz(_burnInNominalMHz);
                 _burnInSamples.Add(final);
+            }
+            else
+            {
+                // The sample in flight is kept: ApplyBurnInSample finishes the stop.
+                _burnInStopPending = true;
+                return;
             }
             _burnIn.Stop();
             try
