@@ -161,7 +161,7 @@ namespace PcCheck {
             foreach (string url in UpdateUrls) {
                 try {
                     using (WebClient web = new WebClient()) {
-                        web.Headers[HttpRequestHeader.UserAgent] = "IT Broliai PC Check/1.2.0";
+                        web.Headers[HttpRequestHeader.UserAgent] = SystemInfo.ToolName + "/" + SystemInfo.ToolVersion;
                         web.Headers[HttpRequestHeader.CacheControl] = "no-cache";
                         web.Encoding = Encoding.UTF8;
                         json = web.DownloadString(url + "?v=" + DateTime.UtcNow.Ticks.ToString(CultureInfo.InvariantCulture));

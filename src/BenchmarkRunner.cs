@@ -132,7 +132,7 @@ namespace PcCheck
                 .Add("DurationSeconds", Math.Round(all.Elapsed.TotalSeconds, 2))
                 .Add("MaxSeconds", options.MaxSeconds)
                 .Add("ToolName", "IT Soldedex PC Check")
-                .Add("ToolVersion", "1.2.0");
+                .Add("ToolVersion", SystemInfo.ToolVersion);
         }
 
         public static string Save(JsonObject result, string directory)

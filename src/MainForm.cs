@@ -248,7 +248,7 @@ namespace PcCheck
             _header.Controls.Add(VerticalLine(rightEdge, S(20), 16));
 
             rightEdge -= S(16);
-            TrackedLabel version = Theme.Tracked("v1.2.0", 8f, Theme.Muted);
+            TrackedLabel version = Theme.Tracked("v" + SystemInfo.ToolVersion, 8f, Theme.Muted);
             version.Uppercase = false;
             rightEdge -= version.Width;
             version.Location = new Point(rightEdge, S(22));
