@@ -43,7 +43,7 @@ namespace PcCheck
                     .Add("ClockMHz", sample.ClockMHz));
             }
 
-            JsonObject result = new JsonObject()
+            return new JsonObject()
                 .Add("ResultVersion", ResultVersion)
                 .Add("Timestamp", SystemInfo.Timestamp())
                 .Add("StartedAt", startedAt)
@@ -83,8 +83,6 @@ namespace PcCheck
                 .Add("Samples", sampleRows)
                 .Add("ToolName", SystemInfo.ToolName)
                 .Add("ToolVersion", SystemInfo.ToolVersion);
-
-            return result;
         }
 
         public static string Save(JsonObject result, string directory)

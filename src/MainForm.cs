@@ -194,7 +194,7 @@ namespace PcCheck
         {
             _header.Controls.Clear();
             int x = S(24);
-            Label zone = new Label
+            Label brandAccent = new Label
             {
                 Text = "NOVA",
                 Font = Theme.Headline(12f),
@@ -202,8 +202,8 @@ namespace PcCheck
                 AutoSize = true,
                 Location = new Point(x, S(16))
             };
-            _header.Controls.Add(zone);
-            x += zone.PreferredWidth - S(2);
+            _header.Controls.Add(brandAccent);
+            x += brandAccent.PreferredWidth - S(2);
             Label brand = new Label
             {
                 Text = "LAB",
@@ -553,7 +553,7 @@ namespace PcCheck
                 AutoSize = true,
                 Location = new Point(S(24), S(62))
             };
-            Label desc = Paragraph(Strings.T(descKey), 9f, Theme.Muted, width - S(FooterHeight));
+            Label desc = Paragraph(Strings.T(descKey), 9f, Theme.Muted, width - S(48));
             desc.Location = new Point(S(24), S(92));
 
             Button button = primary ? Theme.AccentButton(Strings.T(buttonKey)) : Theme.OutlineAccentButton(Strings.T(buttonKey));
@@ -624,7 +624,7 @@ namespace PcCheck
                 BackColor = Theme.Background,
                 Margin = new Padding(0, 0, 0, S(14))
             };
-            _progressBar = new FlatBar { Location = new Point(0, S(5)), Size = new Size(S(ContentWidth) - S(HeaderHeight), S(6)) };
+            _progressBar = new FlatBar { Location = new Point(0, S(5)), Size = new Size(S(ContentWidth) - S(56), S(6)) };
             _progressLabel = new Label
             {
                 Text = "0 %",
@@ -855,8 +855,7 @@ namespace PcCheck
 
             JsonObject scoreDetails = (JsonObject)result.Get("ScoreDetails");
             JsonObject subScores = (JsonObject)scoreDetails.Get("SubScores");
-            JsonObject metricsSection = (JsonObject)result.Get("Metrics");
-            JsonObject cpu = (JsonObject)metricsSection.Get("Cpu");
+            JsonObject cpu = (JsonObject)metrics.Get("Cpu");
 
             double subSingle = Num(subScores.Get("SingleCore"));
             double subMulti = Num(subScores.Get("MultiCore"));
@@ -866,10 +865,10 @@ namespace PcCheck
             CpuBaseline cpuBase = baselines != null ? baselines.FindCpu(Str(result.Get("CpuModel"))) : null;
             MemoryBaseline memBase = baselines != null ? baselines.FindMemory(Str(result.Get("RamType")), Str(result.Get("RamSpeedMHz"))) : null;
             DiskBaseline diskBase = baselines != null ? baselines.FindDisk(Str(result.Get("DiskType")), Str(result.Get("DiskModel"))) : null;
-            double?[] refs = new double?[] { cpuBase != null && cpuBase.Single.HasValue ? (double?)cpuBase.Single.Value : null,
-                cpuBase != null && cpuBase.Multi.HasValue ? (double?)cpuBase.Multi.Value : null,
-                memBase != null && memBase.Score.HasValue ? (double?)memBase.Score.Value : null,
-                diskBase != null && diskBase.Score.HasValue ? (double?)diskBase.Score.Value : null };
+            double?[] refs = new double?[] { cpuBase != null ? cpuBase.Single : null,
+                cpuBase != null ? cpuBase.Multi : null,
+                memBase != null ? memBase.Score : null,
+                diskBase != null ? diskBase.Score : null };
             double[] subs = new double[] { subSingle, subMulti, subMemory, subDisk };
             double scale = 1;
             for (int j = 0; j < subs.Length; j++)
@@ -885,8 +884,8 @@ namespace PcCheck
             {
                 Strings.Number(Num(cpu.Get("SingleCoreHashMBps"))) + " MB/s",
                 Strings.Number(Num(cpu.Get("MultiCoreHashMBps"))) + " MB/s",
-                Strings.Number(Num(((JsonObject)metricsSection.Get("Memory")).Get("CopyMBps"))) + " MB/s",
-                Strings.Number(Num(((JsonObject)metricsSection.Get("Disk")).Get("MixedMBps"))) + " MB/s"
+                Strings.Number(Num(((JsonObject)metrics.Get("Memory")).Get("CopyMBps"))) + " MB/s",
+                Strings.Number(Num(((JsonObject)metrics.Get("Disk")).Get("MixedMBps"))) + " MB/s"
             };
 
             int scoreLine = Math.Max(1, S(1));
@@ -1250,15 +1249,15 @@ namespace PcCheck
                 return;
             }
             TimeSpan elapsed = _burnIn != null ? _burnIn.Elapsed : TimeSpan.Zero;
-            var withTemp = _burnInSamples.Where(delegate (BurnInSample s) { return s.TemperatureC.HasValue; }).Select(delegate (BurnInSample s) { return s.TemperatureC.Value; }).ToList();
-            var withBattery = _burnInSamples.Where(delegate (BurnInSample s) { return s.BatteryPercent.HasValue; }).ToList();
+            List<double> withTemp = _burnInSamples.Where(delegate (BurnInSample s) { return s.TemperatureC.HasValue; }).Select(delegate (BurnInSample s) { return s.TemperatureC.Value; }).ToList();
+            List<BurnInSample> withBattery = _burnInSamples.Where(delegate (BurnInSample s) { return s.BatteryPercent.HasValue; }).ToList();
             BurnInSample last = _burnInSamples.Count > 0 ? _burnInSamples[_burnInSamples.Count - 1] : null;
 
             _burnInCards[0].Update(FormatElapsed(elapsed), final ? Strings.T("burn.done") : Strings.F("burn.loadDetail", Strings.Plural(_burnIn != null ? _burnIn.Threads : 0, "inv.threads")), Theme.Text);
 
             if (withTemp.Count > 0)
             {
-                double current = final ? withTemp[withTemp.Count - 1] : withTemp[withTemp.Count - 1];
+                double current = withTemp[withTemp.Count - 1];
                 double peak = withTemp.Max();
                 Color tone = peak >= 95 ? Theme.Support : (peak >= 85 ? Theme.Accent : Theme.Text);
                 _burnInCards[1].Update(current.ToString("0", CultureInfo.InvariantCulture) + " °C",
@@ -1271,13 +1270,13 @@ namespace PcCheck
 
             if (withBattery.Count > 0 && last != null && last.BatteryPercent.HasValue)
             {
-                string power = last.OnMains.GetValueOrDefault() && last.OnMains.HasValue ? Strings.T("burn.charging") : Strings.T("burn.discharging");
+                string power = last.OnMains == true ? Strings.T("burn.charging") : Strings.T("burn.discharging");
                 if (withBattery.Count >= 2)
                 {
                     BurnInSample first = withBattery[0];
                     double dtHours = (last.Seconds - first.Seconds) / 3600.0;
                     power = Strings.F("burn.batteryRun", first.BatteryPercent.Value.ToString("0", CultureInfo.InvariantCulture), last.BatteryPercent.Value.ToString("0", CultureInfo.InvariantCulture)) + " · " + power;
-                    if (dtHours > 0.05 && !last.OnMains.GetValueOrDefault() && last.OnMains.HasValue && first.BatteryPercent.Value > last.BatteryPercent.Value)
+                    if (dtHours > 0.05 && last.OnMains == false && first.BatteryPercent.Value > last.BatteryPercent.Value)
                     {
                         power += " · " + Strings.F("burn.drain", ((first.BatteryPercent.Value - last.BatteryPercent.Value) / dtHours).ToString("0.0", CultureInfo.InvariantCulture));
                     }
@@ -1290,7 +1289,7 @@ namespace PcCheck
                 _burnInCards[2].Update(Strings.T("burn.noBattery"), string.Empty, Theme.Muted);
             }
 
-            var clocks = _burnInSamples.Where(delegate (BurnInSample s) { return s.ClockMHz.HasValue; }).Select(delegate (BurnInSample s) { return s.ClockMHz.Value; }).ToList();
+            List<double> clocks = _burnInSamples.Where(delegate (BurnInSample s) { return s.ClockMHz.HasValue; }).Select(delegate (BurnInSample s) { return s.ClockMHz.Value; }).ToList();
             if (clocks.Count > 0)
             {
                 double current = clocks[clocks.Count - 1];
